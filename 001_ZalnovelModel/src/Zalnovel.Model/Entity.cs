@@ -1,0 +1,5 @@
+namespace Zalnovel.Model {
+  public class Entity : IEntity {
+    public string Name { get; set; }
+  }
+}

@@ -1,0 +1,5 @@
+namespace Zalnovel.Model {
+  public class KeyNameByIndexSelectorAttribute : MetaTextSelectAttribute {
+    public KeyNameByIndexSelectorAttribute(int index) : base(new KeyNameByIndexSelector(index)) {}
+  }
+}

@@ -1,0 +1,5 @@
+namespace Zalnovel.Model {
+  public class KeyValueByIndexSelectorAttribute : MetaTextSelectAttribute {
+    public KeyValueByIndexSelectorAttribute(int index) : base(new KeyValueByIndexSelector(index)) {}
+  }
+}

@@ -1,0 +1,5 @@
+namespace Zalnovel.Model {
+  public class MetaTextIgnoreAttribute : MetaTextSelectAttribute {
+    public MetaTextIgnoreAttribute() : base(null) {}
+  }
+}

@@ -1,0 +1,7 @@
+namespace Zalnovel.Model
+{
+    public class Entity : IEntity
+    {
+        public string Name { get; set; }
+    }
+}

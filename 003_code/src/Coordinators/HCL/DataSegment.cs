@@ -1,0 +1,8 @@
+using Zalnovel.Model;
+
+namespace Zalnovel.Tools.HCL
+{
+  class DataSegment
+  {
+  }
+}

@@ -1,0 +1,5 @@
+namespace Zalnovel.Ai {
+	class NaturalLanguageProcessor {
+
+	}
+}
