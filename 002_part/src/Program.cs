@@ -22,7 +22,7 @@ namespace Zalnovel.Transformators.TestingProgramToWiki
             if (File.Exists(args.OutputFile))
                 File.Delete(args.OutputFile);
 
-            var testcasesroot = args.ProductsRoot + @"\TestCases";
+            var testcasesroot = args.ProductsRoot + Path.DirectorySeparatorChar + "TestCases";
             if (!Directory.Exists(testcasesroot))
                 return Fail(ExitCodes.InvalidTestCasesFolder);
 
@@ -37,11 +37,11 @@ namespace Zalnovel.Transformators.TestingProgramToWiki
                     descriptors.Add(descriptor);
             }
 
-            var requirementsroot = args.ProductsRoot + @"\Requirements";
+            var requirementsroot = args.ProductsRoot + Path.DirectorySeparatorChar + "Requirements";
             var rqdescriptor = new RequirementsDescriptor();
             rqdescriptor.Load(requirementsroot);
 
-            var cfgroot = args.ProductsRoot + @"\Configurations\" + args.Configuration;
+            var cfgroot = args.ProductsRoot + Path.DirectorySeparatorChar + "Configurations" + Path.DirectorySeparatorChar + args.Configuration;
             var configuration = MetaTextParser.ParseFile(cfgroot, null);
 
             using (var w = new WikiTextWriter(File.Open(args.OutputFile, FileMode.CreateNew), Encoding.GetEncoding(1251)))

@@ -23,9 +23,9 @@ namespace Zalnovel.Transformators.TestingProgramToWiki
                 child.Load(dir);
             }
 
-            if (File.Exists(root + @"\requirements.utx"))
+            if (File.Exists(root + Path.DirectorySeparatorChar + "requirements.utx"))
             {
-                var tree = MetaTextParser.ParseFile(root + @"\requirements.utx", null);
+                var tree = MetaTextParser.ParseFile(root + Path.DirectorySeparatorChar + "requirements.utx", null);
                 descriptor.RequirementsList = tree.QueryNode("Requirements");
                 descriptor.Name = tree.QueryNode("Group").KeyValue;
                 descriptor.Prefix = tree.QueryNode("Prefix").KeyValue;

@@ -64,7 +64,7 @@ namespace Zalnovel.Transformators.ModuleDescriptorToWiki {
 
             w.WriteLine("====== Автомат ======");
             var folder = l.Key;
-            if (File.Exists(root + "\\" + folder + ".utx")) {
+            if (File.Exists(root + Path.DirectorySeparatorChar + folder + ".utx")) {
               w.WriteLine("<svngraph path=svn://svn.example/payments/{0}/{1}/modules/{2}/{3}.png rev = {4} />", l.Key.Replace(".", "/"), goal, folder, l.Key.Replace("Eldavel.", ""), rev);
             }
             else {

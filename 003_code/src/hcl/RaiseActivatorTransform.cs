@@ -1,6 +1,4 @@
 using Zalnovel.Ai;
-using Zalnovel.Assembler;
-using Zalnovel.Compiler;
 using Zalnovel.Model;
 namespace Zalnovel.Tools.HCL {
 	class RaiseActivatorTransform : StructureTransformationRule {

@@ -3,18 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using Zalnovel.Model;
 using Zalnovel.Core;
-using Zalnovel.Files;
-using Zalnovel.FSM;
 using Zalnovel.Refactoring;
-using Zalnovel.Environment;
-using Zalnovel.Reasoning;
 
 namespace Zalnovel.Tools.HCL
 {
     public partial class Program
     {
-        static int FCounter = 0;
-
         static bool CanExtendedVerifyBeReducedWithMapping(MetaTextLine verify, out List<MetaTextLine> mappings, out MetaTextLine body)
         {
             body = null;
@@ -318,7 +312,7 @@ namespace Zalnovel.Tools.HCL
                 if (MetaText.IsLambda(pair.Key) && pair.Key.StartsWith("<oneof:"))
                 {
                     string kk = pair.Key.Substring(7, pair.Key.Length - 8);
-                    List<string> set = ParseInstructions(kk);
+                    string[] set = ParseInstructions(kk);
 
                     foreach (string v in set)
                     {

@@ -1,6 +1,5 @@
 using Zalnovel.Model;
 using Zalnovel.Ai;
-using Zalnovel.Language;
 using Zalnovel.Platform;
 
 namespace Zalnovel.Tools.HCL

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Zalnovel.Compiler;
 using Zalnovel.Meta;
 using Zalnovel.Model;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Zalnovel.IO;
+using Zalnovel.Io;
 using Zalnovel.Model;
 using Zalnovel.Platform;
 

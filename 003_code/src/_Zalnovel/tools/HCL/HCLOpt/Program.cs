@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zalnovel.Core;
-using Zalnovel.DataTypes.SourceCode;
-using Zalnovel.Lexer;
 using Zalnovel.Model;
-using Zalnovel.Parser;
 
 namespace Zalnovel.Tools.HCL
 {

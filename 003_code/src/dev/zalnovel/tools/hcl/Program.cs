@@ -6,14 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Zalnovel.Core;
-using Zalnovel.Core.Bits;
-using Zalnovel.Drawing;
-using Zalnovel.Language;
 using Zalnovel.Model;
-using Zalnovel.Model.Language;
-using Zalnovel.Model.Parsers;
-using Zalnovel.Model.Source;
-using Zalnovel.Primitives;
 using Zalnovel.Refactoring;
 
 namespace Zalnovel.Tools.HCL

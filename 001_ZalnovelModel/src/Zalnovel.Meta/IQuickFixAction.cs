@@ -1,0 +1,4 @@
+namespace Zalnovel.Meta {
+  public interface IQuickFixAction {
+  }
+}

@@ -1,0 +1,6 @@
+namespace Zalnovel.Meta {
+  public enum MetaTextSelectionMode {
+    Key,
+    Value
+  }
+}

@@ -1,0 +1,10 @@
+namespace Zalnovel.Meta {
+  public enum Severity {
+    Regular,
+    Warning,
+    Error,
+    Fatal,
+    Debug,
+    Suggestion
+  }
+}

@@ -1,0 +1,5 @@
+namespace Zalnovel.Model {
+  public interface IEntity {
+    string Name { get; set; }
+  }
+}

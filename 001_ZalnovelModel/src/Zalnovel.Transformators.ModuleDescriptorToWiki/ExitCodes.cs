@@ -1,0 +1,6 @@
+namespace Zalnovel.Transformators.ModuleDescriptorToWiki {
+  internal enum ExitCodes {
+    Ok = 0,
+    InvalidDescriptor
+  }
+}

@@ -1,7 +1,0 @@
-namespace Zalnovel.Model
-{
-    public class Entity : IEntity
-    {
-        public string Name { get; set; }
-    }
-}

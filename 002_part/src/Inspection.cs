@@ -1,9 +1,0 @@
-namespace Zalnovel.Meta
-{
-    public class Inspection
-    {
-        public Severity Severity { get; set; }
-
-        public string Error { get; set; }
-    }
-}

@@ -1,0 +1,7 @@
+namespace Zalnovel.Tools.HCL
+{
+  enum ExitCodes
+  {
+    SUCCESS = 0
+  }
+}

@@ -1,0 +1,7 @@
+using Zalnovel.Model;
+
+namespace Zalnovel.Ai {
+	public interface IStructureTransformationRule {
+		bool TryFire(MetaTextLine root);
+	}
+}

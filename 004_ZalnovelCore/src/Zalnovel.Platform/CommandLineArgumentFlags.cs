@@ -1,0 +1,11 @@
+using System;
+
+namespace Zalnovel.Platform
+{
+    [Flags]
+    public enum CommandLineArgumentFlags
+    {
+        Value = 1,
+        Optional = 2
+    }
+}
