@@ -231,8 +231,8 @@ namespace Zalnovel.Tools.Lisp.Optimizer
             {
                 if (CanMergeConcat(index))
                 {
-                    index++;
                     this.CodeSegment[index].Argument = StaticConcat(this.CodeSegment[index].Argument, this.CodeSegment[index + 1].Argument);
+                    index++;
                     RemoveInstruction(index);
                     this.CodeSegment[index].Argument = StaticDec(this.CodeSegment[index].Argument);
                     result = true;
