@@ -20,13 +20,14 @@ namespace Zalnovel.Tests
             return dir;
         }
 
-        public static int Run(string program, string arguments, out string output)
+        public static int Run(string program, string arguments, out string output, string workingDirectory = null)
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var info = new ProcessStartInfo(Path.Combine(Bin, program), arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
+                WorkingDirectory = workingDirectory ?? Root,
                 // hcl writes its console in code page 1251
                 StandardOutputEncoding = program == "hcl" ? Encoding.GetEncoding(1251) : Encoding.UTF8
             };

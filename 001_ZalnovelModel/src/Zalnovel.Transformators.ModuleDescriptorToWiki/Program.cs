@@ -16,7 +16,7 @@ namespace Zalnovel.Transformators.ModuleDescriptorToWiki {
       if (root != null) {
         foreach (var line in root.Nodes) {
           if (line.Key != "<root>") {
-            ExportDescriptor(line, Path.GetDirectoryName(fname), args.Output, args.Goal);
+            ExportDescriptor(line, Path.GetDirectoryName(Path.GetFullPath(fname)), args.Output, args.Goal);
           }
         }
 
