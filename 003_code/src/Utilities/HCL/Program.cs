@@ -746,7 +746,7 @@ namespace Zalnovel.Tools.HCL
                             }
                             else
                             {
-                                DslTemplate.Merge(clash, tplL.Nodes[0]);
+                                DslTemplate.Merge(line, tplL.Nodes[0]);
 
                                 if (tplL.Nodes.Count > 1)
                                 {

@@ -1,0 +1,6 @@
+DSL : Notify
+	Message : ""
+Template
+	Raise
+		Pay.Notice : 1
+			Note : Message

@@ -1,0 +1,145 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+using Zalnovel.Ai;
+using Zalnovel.Model;
+using Zalnovel.Tools.HCL;
+
+namespace Zalnovel.Tests
+{
+    public class HclTests
+    {
+        /// <summary>Copies the example module into a new goal folder: &lt;tmp&gt;/g-12/modules/Gate.</summary>
+        internal static string CopyModule(string name = "Gate")
+        {
+            var source = Path.Combine(Programs.Root, "examples", "hcl", "g-12", "modules", name);
+            var goal = Path.Combine(Programs.TempDir(), "g-12");
+            foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories).Where(f => !f.Contains("Debug")))
+            {
+                var target = Path.Combine(goal, "modules", name, Path.GetRelativePath(source, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            Directory.CreateDirectory(Path.Combine(goal, "include"));
+            return Path.Combine(goal, "modules", name);
+        }
+
+        internal static int Hcl(string module, string options, out string output)
+        {
+            var pack = Path.Combine(module, "..", "..", "gate.pack");
+            return Programs.Run("hcl", $"-mode m -inputdir \"{module}\" -output \"{pack}\" \"{Programs.Bin}/core\" {options}", out output);
+        }
+
+        [Fact]
+        public void ConvertsHandlersAndPacksThem()
+        {
+            var module = CopyModule();
+            Assert.Equal(0, Hcl(module, "", out var output));
+            Assert.Contains("Conversion completed.", output);
+
+            var obj = Path.Combine(module, "Debug", "obj");
+            var handlers = Programs.Read(Path.Combine(obj, "handlers.utx")).Replace("\r", "");
+            // Call merged into Set, the DSL template into Raise, Answer into Send, globals into registers
+            Assert.StartsWith("Gate\n\tOnStart : 45\n\t\tSet\n\t\t\t$C : 2\n\t\tSend : $B\n\t\t\tPay.Request : 1\n\t\t\t\tAmount : $A\n\t\tRaise\n\t\t\tPay.Notice : 1\n\t\t\t\tNote : \"start\"\n\tOnReply : 3\n", handlers);
+            Assert.Contains("\t\t\t\tSend : $D\n\t\t\t\t\tPay.Failed : 1\n", handlers);
+            Assert.DoesNotContain("Answer", handlers);
+            Assert.DoesNotContain("Call", handlers);
+            Assert.DoesNotContain("Try", handlers);
+            Assert.Contains("\tHlr0 : 69\n\t\tSend : $B\n\t\t\tPay.Cancel : 1\n", handlers);
+            Assert.Contains("\t\t\t\tPay.Abort : @es1\n\t\t\t\t\tHandler : Hlr0\n", Programs.Read(Path.Combine(obj, "Gate.utx")).Replace("\r", ""));
+
+            var moduleUtx = Programs.Read(Path.Combine(obj, "module.utx")).Replace("\r", "");
+            Assert.Contains("\t\t\tVariable : $B\n", moduleUtx);
+            Assert.EndsWith("\tGoal : g-12", moduleUtx);
+
+            var pack = Path.Combine(module, "..", "..", "gate.pack");
+            var packed = Programs.Read(pack).Replace("\r", "");
+            Assert.Contains("./module.utx", packed);
+            Assert.Contains(handlers, packed);
+        }
+
+        [Fact]
+        public void NativeModeKeepsGlobalNames()
+        {
+            var module = CopyModule();
+            Assert.Equal(0, Hcl(module, "-native", out _));
+            var handlers = Programs.Read(Path.Combine(module, "Debug", "obj", "handlers.utx"));
+            Assert.Contains("Send : <Host>", handlers);
+            Assert.DoesNotContain("Variable", Programs.Read(Path.Combine(module, "Debug", "obj", "module.utx")));
+        }
+
+        [Fact]
+        public void AHandlerThatNoTransitionNamesFails()
+        {
+            var module = CopyModule();
+            File.AppendAllText(Path.Combine(module, "handlers.utx"), "\tOrphan\n\t\tRaise\n\t\t\tX : 1\n");
+            Assert.Equal(1, Hcl(module, "", out var output));
+            Assert.Contains("[ERROR] E0020004 Такой обработчик не привязан к переходам Orphan", output);
+            Assert.Contains("[FATAL] Conversion failed.", output);
+        }
+
+        static MetaTextLine Tree(string text)
+        {
+            var file = Path.Combine(Programs.TempDir(), "t.utx");
+            Programs.Write(file, text);
+            return Parsing.MetaTextParser.ParseFile(file).Nodes[0];
+        }
+
+        [Fact]
+        public void StructuralMatchPatterns()
+        {
+            var pattern = new MetaTextLine("Answer");
+            pattern.AddChildren("<sm-node(Message)>", "<sm-*>");
+            pattern.AddChildren("<sm-optional-section(Set)>", "<sm-*>").AddChildren("<sm-collection(Items)>", "");
+            pattern.AddChildren("To", "<sm-variable(Target)>");
+
+            var match = StructuralMatch.Match(pattern, Tree("Answer\n\tTo : <Host>\n\tPay.Done : 1\n\tSet\n\t\ta : 1\n\t\tb : 2\n"), false);
+            Assert.Equal("Pay.Done", match.QueryNamedNode("Message").Key);
+            Assert.Equal(2, match.Collections["Items"].Count);
+            Assert.Equal("<Host>", match.QueryPropertyValue("Target"));
+
+            Assert.NotNull(StructuralMatch.Match(pattern, Tree("Answer\n\tTo : x\n\tPay.Done\n"), false)); // the optional section may be missing
+            Assert.Null(StructuralMatch.Match(pattern, Tree("Answer\n\tTo : x\n\tA\n\tB\n"), false));      // one node expected
+            Assert.Null(StructuralMatch.Match(pattern, Tree("Answer\n\tPay.Done\n"), false));              // To is required
+            Assert.NotNull(StructuralMatch.Match(pattern, Tree("H\n\tAnswer\n\t\tTo : x\n\t\tM\n"), true));   // found in a subtree
+        }
+
+        static int Fire(IStructureTransformationRule rule, MetaTextLine root)
+        {
+            var transformator = new HierarchicalTransformator();
+            transformator.AddRule(rule);
+            return transformator.Fire(root);
+        }
+
+        [Fact]
+        public void TransformationRules()
+        {
+            var raise = Tree("H\n\tRaise : ?activator\n");
+            Assert.Equal(1, Fire(new RaiseActivatorTransform(), raise));
+            Assert.Equal("Raise\n\t?activator", raise.Nodes[0].Serialize("").Trim().Replace("\r", ""));
+
+            var send = Tree("H\n\tSend : <Self>\n\t\tM : 1\n");
+            Assert.Equal(1, Fire(new SentSelfTargetTransform(), send));
+            Assert.Equal("Raise", send.Nodes[0].Value);
+            Assert.Equal("M", send.Nodes[0].Nodes[0].Key);
+
+            var answer = Tree("H\n\tAnswer\n\t\tPay.Failed : 1\n\t\tSet\n\t\t\ta : 1\n");
+            Assert.Equal(1, Fire(new AnswerTransform(), answer));
+            Assert.Equal("Send : ?activator.SourceId", answer.Nodes[0].Value);
+
+            var shortAnswer = Tree("H\n\tAnswer : ->Idle\n");
+            Assert.Equal(0, Fire(new AnswerShortTransform(), shortAnswer));
+        }
+
+        [Fact]
+        public void MinimizeVerificationsClearsTheInhibitor()
+        {
+            var handler = Tree("H : 3\n\tVerify\n\t\t0 : <Host>\n\t\t\tResp : g\n\t\t\t\tOk : False\n\t\t\tRaise\n\t\t\t\tA : 1\n\t\t1 : <Host>\n\t\t\tResp : g\n\t\t\t\tOk : True\n\t\t\tRaise\n\t\t\t\tB : 1\n");
+            var transformator = new Transformator();
+            transformator.AddRule(new MinimizeVerificationsTransform());
+            Assert.Equal(1, transformator.Fire(handler));
+            Assert.Equal(0, handler.Select("Verify\\1\\Resp").NodesCount);
+            Assert.Equal(1, handler.Select("Verify\\0\\Resp").NodesCount);
+        }
+    }
+}
