@@ -9,19 +9,19 @@ namespace Zalnovel.Tests
 {
     public class HclTests
     {
-        /// <summary>Copies the example module into a new goal folder: &lt;tmp&gt;/g-12/modules/Gate.</summary>
-        internal static string CopyModule(string name = "Gate")
+        /// <summary>Copies the example goal into a new folder: &lt;tmp&gt;/g-12/modules/Gate, references, include.</summary>
+        internal static string CopyModule()
         {
-            var source = Path.Combine(Programs.Root, "examples", "hcl", "g-12", "modules", name);
+            var source = Path.Combine(Programs.Root, "examples", "hcl", "g-12");
             var goal = Path.Combine(Programs.TempDir(), "g-12");
             foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories).Where(f => !f.Contains("Debug")))
             {
-                var target = Path.Combine(goal, "modules", name, Path.GetRelativePath(source, file));
+                var target = Path.Combine(goal, Path.GetRelativePath(source, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
             Directory.CreateDirectory(Path.Combine(goal, "include"));
-            return Path.Combine(goal, "modules", name);
+            return Path.Combine(goal, "modules", "Gate");
         }
 
         internal static int Hcl(string module, string options, out string output)
