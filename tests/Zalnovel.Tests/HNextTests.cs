@@ -60,6 +60,27 @@ namespace Zalnovel.Tests
             Assert.Equal(new[] { "l00:", "l01:", "l02:" }, lines.Where(l => l.EndsWith(":")));
             Assert.Equal(new[] { "njump\tl01", "njump\tl02" }, lines.Where(l => l.StartsWith("njump")));
             Assert.True(lines.IndexOf("njump\tl01") < lines.IndexOf("l01:"));
+
+            // a failed source filter goes on with the next section of another source
+            code = new HNextGenerator().ConvertHandler(Handler(
+                "\tV : 3\n\t\tVerify\n\t\t\t0 : $A\n\t\t\t\tRaise\n\t\t\t\t\tOk : 1\n\t\t\t1 : $B\n\t\t\t\tRaise\n\t\t\t\t\tFail : 1\n"));
+            Assert.Equal(new[] { "njump\tl01", "njump\tl02" }, code.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("njump")));
+        }
+
+        [Fact]
+        public void ArgumentsReadTwiceComeFromTheirRegisters()
+        {
+            var generator = new HNextGenerator();
+            Assert.Equal("function S\n  local\t4\n  pop\t$00\n" +
+                "  push\t$00\n  lds\tData\n  get\n  peek\t$01\n  length\n  peek\t$02\n  pop\t#00\n  push\t$02\n  pop\t#01\n" +
+                "  push\t$01\n  lds\t0\n  get\n  peek\t$03\n  pop\t#00\n  push\t$03\n  pop\t#01\n  end\n",
+                generator.ConvertHandler(Handler("\tS : 69\n\t\tStore\n\t\t\tData.Length : $A\n\t\t\tData.Length : $B\n" +
+                    "\t\t\tData[0] : $A\n\t\t\tData[0] : $B\n")));
+
+            // the register of a one-of check is counted in the locals
+            var code = generator.ConvertHandler(Handler("\tV : 3\n\t\tVerify\n\t\t\t0 : *\n\t\t\t\tResp\n\t\t\t\t\tCode : <L: 1, 2>\n\t\t\t\tRaise\n\t\t\t\t\tOk : 1\n"));
+            Assert.Contains("  local\t3\n", code);
+            Assert.Contains("  pop\t$02\n", code);
         }
 
         [Fact]

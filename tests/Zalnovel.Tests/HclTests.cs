@@ -78,6 +78,41 @@ namespace Zalnovel.Tests
             Assert.Contains("[FATAL] Conversion failed.", output);
         }
 
+        [Fact]
+        public void OptimizationKeepsEveryReaction()
+        {
+            var module = CopyModule();
+            Programs.Write(Path.Combine(module, "handlers.utx"), "Gate\n" +
+                "\tOnStart\n\t\tCall Audit\n\t\t\tLevel : 2\n\t\tCall Audit\n\t\t\tLevel : 3\n\t\tCall Audit\n\t\t\tLevel : 4\n" +
+                "\tOnReply\n\t\tVerify\n" +
+                "\t\t\t0 : *\n\t\t\t\tPay.Response\n\t\t\t\t\tCode : 1\n\t\t\t\tRaise\n\t\t\t\t\tPay.Seen : 1\n" +
+                "\t\t\t1 : <Host>\n\t\t\t\tPay.Response\n\t\t\t\t\tCode : 0\n\t\t\t\tRaise\n\t\t\t\t\tPay.Done : 1\n" +
+                "\t\t\t2 : <Result>\n\t\t\t\tPay.Response\n\t\t\t\t\tCode : 0\n\t\t\t\tRaise\n\t\t\t\t\tPay.Other : 1\n" +
+                "\tOnPing\n\t\tVerify\n\t\t\t0 : <Host>\n\t\t\t\tPay.Ping\n\t\t\t\tSend : <Host>\n\t\t\t\t\tPay.Pong : 1\n\t\t\t\tRaise\n\t\t\t\t\tPay.Seen : 2\n" +
+                "\tOnCancel\n\t\tTry\n\t\t\t1 : Send <Host>\n\t\t\t\tPay.Cancel : 1\n\t\t\t2 : Receive <Host>\n\t\t\t\tPay.Cancelled\n" +
+                "\t\tExcept\n\t\t\tDefault\n\t\t\t\tRaise\n\t\t\t\t\tPay.Error : 1\n\t\t\t3 : <Host>\n\t\t\t\tPay.Refused\n\t\t\t\tRaise\n\t\t\t\t\tPay.Error : 2\n" +
+                "\tOnCheck\n\t\tVerify\n\t\t\t0 : -\n\t\t\t\t<Amount> : 1\n\t\t\t\tRaise\n\t\t\t\t\tPay.Checked : 1\n" +
+                "\t\t\t1 : -\n\t\t\t\tSet\n\t\t\t\t\t<Result> : 2\n\t\t\t\tRaise\n\t\t\t\t\tPay.Checked : 2\n");
+            Programs.Write(Path.Combine(module, "Gate.utx"), "Gate\n\tStates\n\t\tIdle\n\t\t\tTransitions\n" +
+                "\t\t\t\tPay.Start : Waiting\n\t\t\t\t\tHandler : OnStart\n\t\t\t\tPay.Abort : Idle\n\t\t\t\t\tHandler : OnCancel\n" +
+                "\t\t\t\tPay.Check : Idle\n\t\t\t\t\tHandler : OnCheck\n\t\t\t\tPay.Recheck : Idle\n\t\t\t\t\tHandler : OnCheck\n" +
+                "\t\tWaiting\n\t\t\tTransitions\n\t\t\t\tPay.Response : Done\n\t\t\t\t\tHandler : OnReply\n\t\t\t\tPay.Ping : Waiting\n\t\t\t\t\tHandler : OnPing\n" +
+                "\t\tDone\n\t\t\tIsEndState : True\n\tOptions\n"); // a final state has no Transitions
+            Assert.Equal(0, Hcl(module, "", out _));
+
+            var obj = Path.Combine(module, "Debug", "obj");
+            var handlers = Programs.Read(Path.Combine(obj, "handlers.utx")).Replace("\r", "");
+            Assert.DoesNotContain("Call", handlers);                            // both Calls expanded, in order
+            Assert.Contains("\t\tSet\n\t\t\t$C : 4\n", handlers);
+            Assert.Contains("\t\t\t\t\tPay.Other : 1\n", handlers);              // a section of another source stays
+            Assert.Contains("\tOnPing : 13\n\t\tSend : $B\n\t\t\tPay.Pong : 1\n\t\tRaise\n\t\t\tPay.Seen : 2\n", handlers);
+            Assert.Contains("\t\t\t\t\tPay.Checked : 2", handlers);              // a section without a condition
+            // the handler of a Default transition keeps its Default section, the other catch gets its own handler
+            Assert.Contains("\t\t\t\tDefault : Idle\n\t\t\t\t\tHandler : Hlr4\n\t\t\t\tPay.Refused : Idle\n\t\t\t\t\tHandler : Hlr5\n",
+                Programs.Read(Path.Combine(obj, "Gate.utx")).Replace("\r", ""));
+            Assert.Contains("\tHlr4 : 1\n\t\tPay.Error : 1\n\tHlr5 : 1\n\t\tPay.Error : 2", handlers);
+        }
+
         static MetaTextLine Tree(string text)
         {
             var file = Path.Combine(Programs.TempDir(), "t.utx");

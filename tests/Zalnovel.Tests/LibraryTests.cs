@@ -44,6 +44,15 @@ namespace Zalnovel.Tests
                 "Error 13 [E0100]",    // Explicit: an unexpected node
             }, log.Records);
 
+            // Warning and QuickFix lines of an Explicit pattern describe its message, not a node
+            var warning = new MetaTextLine("D : Explicit");
+            warning.AddChildren("Warning", "0200");
+            warning.AddChildren("QuickFix", "1");
+            warning.AddChildren("Title", "Optional").AddChildren("Name", "Title");
+            var warned = new RecordingStream();
+            Assert.True(new PatternValidator().Check(warning, document, warned));
+            Assert.Equal(new[] { "Warning 2 [W0200]", "Warning 6 [W0200]", "Warning 11 [W0200]", "Warning 13 [W0200]" }, warned.Records);
+
             var any = new MetaTextLine("Any : Any");
             Assert.True(new PatternValidator().Check(any, document, log));
             Assert.False(new PatternValidator().Check(new MetaTextLine("X : Denied"), document, log));

@@ -20,9 +20,10 @@ namespace Zalnovel.Tests
             return dir;
         }
 
+        static Programs() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
         public static int Run(string program, string arguments, out string output, string workingDirectory = null)
         {
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var info = new ProcessStartInfo(Path.Combine(Bin, program), arguments)
             {
                 UseShellExecute = false,

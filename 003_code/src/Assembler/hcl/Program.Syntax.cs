@@ -35,7 +35,7 @@ namespace Zalnovel.Tools.HCL
 
             foreach (ReceiveSection s in parts)
             {
-                if (s.Activator.NodesCount > 0) return false;
+                if (s.Activator == null || s.Activator.NodesCount > 0) return false;
             }
 
             // провеем, чтобы активатор был одинаковым
@@ -110,7 +110,7 @@ namespace Zalnovel.Tools.HCL
         static bool IsDirectMapping(MetaTextLine m)
         {
             string k1 = m.QueryNode("Type1").KeyValue;
-            string k2 = m.QueryNode("Type1").KeyValue;
+            string k2 = m.QueryNode("Type2").KeyValue;
             if (k1 == k2 && k2 == "bool")
             {
                 MetaTextLine map = m.QueryNode("Map");
@@ -331,7 +331,7 @@ namespace Zalnovel.Tools.HCL
             {
                 MetaTextLine n2 = Find(r2, n.Key);
                 if (n2 == null) return false;
-                return CompareTrees(n, n2);
+                if (!CompareTrees(n, n2)) return false;
             }
 
             return true;
@@ -343,7 +343,7 @@ namespace Zalnovel.Tools.HCL
             {
                 MetaTextLine n2 = l2.QueryNode(n.Key);
                 if (n2 == null) return false;
-                return CompareTrees(n, n2);
+                if (!CompareTrees(n, n2)) return false;
             }
 
             return true;
@@ -394,7 +394,7 @@ namespace Zalnovel.Tools.HCL
                 List<MetaTextLine> redun = new List<MetaTextLine>();
 
                 // select all same or more general
-                if (verify.Nodes[0].KeyValue == "*")
+                if (verify.Nodes[i].KeyValue == "*")
                 {
                     for (int j = i + 1; j < verify.Nodes.Count; j++)
                     {

@@ -636,6 +636,7 @@ namespace Zalnovel.Tools.HCL
                 foreach (var state in states.Nodes)
                 {
                     MetaTextLine transitions = state.QueryNode("Transitions");
+                    if (transitions == null) continue;
                     foreach (var transit in transitions.Nodes)
                     {
                         MetaTextLine handler = transit.QueryNode("Handler");
@@ -679,7 +680,7 @@ namespace Zalnovel.Tools.HCL
                 string v = n.Key;
                 if (v.StartsWith("Call"))
                 {
-                    call = n;
+                    call = call ?? n;
                 }
                 else
                     ExpandCall(root, n);
@@ -757,10 +758,7 @@ namespace Zalnovel.Tools.HCL
                                 call.Parent.RemoveNode(call);
                             }
 
-                            foreach (var l in line.Nodes)
-                            {
-                                ExpandCall(root, l);
-                            }
+                            ExpandCall(root, line);
                         }
                         else
                             throw new Exception("Ошибка обработки " + root + Path.DirectorySeparatorChar + "handlers.utx : Процедура " + proc + " не определена.");

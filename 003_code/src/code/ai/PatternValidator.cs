@@ -130,7 +130,7 @@ namespace Zalnovel.Ai {
 			var fired = new System.Collections.Generic.List<MetaTextLine>();
 
 			foreach (var line in pattern.Nodes) {
-				if (line.Key == "Error") {
+				if (line.Key == "Error" || line.Key == "Warning" || line.Key == "QuickFix") {
 					continue;
 				}
 				var sub = CheckNode(line, root, fired, reporter);

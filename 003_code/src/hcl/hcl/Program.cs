@@ -244,6 +244,7 @@ namespace Zalnovel.Tools.HCL
 			List<Tuple<MetaTextLine, MetaTextLine>> links = new List<Tuple<MetaTextLine, MetaTextLine>>();
 			foreach (MetaTextLine state in states.Nodes)
 			{
+				if (state.QueryNode("Transitions") == null) continue;
 				foreach (MetaTextLine transition in state.QueryNode("Transitions").Nodes)
 				{
 					MetaTextLine handlerNode = transition.QueryNode("Handler");
@@ -387,14 +388,14 @@ namespace Zalnovel.Tools.HCL
 			{
 				return false;
 			}
-			string index = Refactor.QueryNextSectionIndex(verify);
-			dflt.Value = index + " : *";
 			string handlerName = j.Key;
 			HashSet<string> activators = GetActivatorsListForHandler(handlerName, machine);
 			if (activators.Contains("Default"))
 			{
 				return false;
 			}
+			string index = Refactor.QueryNextSectionIndex(verify);
+			dflt.Value = index + " : *";
 			foreach (string activator in activators)
 			{
 				HashSet<string> generations = DetectGenerations(activator, verify);
@@ -432,6 +433,7 @@ namespace Zalnovel.Tools.HCL
 			HashSet<string> activators = new HashSet<string>();
 			foreach (MetaTextLine state in machine.QueryNode("States").Nodes)
 			{
+				if (state.QueryNode("Transitions") == null) continue;
 				foreach (MetaTextLine transition in state.QueryNode("Transitions").Nodes)
 				{
 					MetaTextLine handlerNode = transition.QueryNode("Handler");

@@ -379,8 +379,7 @@ namespace Zalnovel.Tools.HCL
                   break;
           }
       }
-				var send = handler.QueryNode("Raise") ?? handler.QueryNode("Send");
-				if (send != null)
+				foreach (var send in handler.FilterNodes(x => x.Key == "Raise" || x.Key == "Send"))
 					handlers.Parent.AddOrMergeChildren(send);
 
 				var set = handler.QueryNode("Set");

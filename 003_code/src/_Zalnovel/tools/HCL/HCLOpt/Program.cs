@@ -69,6 +69,7 @@ namespace Zalnovel.Tools.HCL
 			List<MetaTextLine> listStateTransitions2 = new List<MetaTextLine>();
 			foreach (MetaTextLine node in states.Nodes)
 			{
+				if (node.QueryNode("Transitions") == null) continue;
 				foreach (var nodeTransition in node.QueryNode("Transitions").Nodes)
 				{
 					if (nodeTransition.KeyValue == s1.Key)

@@ -92,6 +92,7 @@ namespace Zalnovel.Tools.HCL
             MetaTextLine states = machine.QueryNode("States");
             foreach (MetaTextLine state in states.Nodes)
             {
+                if (state.QueryNode("Transitions") == null) continue;
                 foreach (MetaTextLine trans in state.QueryNode("Transitions").Nodes)
                 {
                     MetaTextLine hdl = trans.QueryNode("Handler");
@@ -220,6 +221,7 @@ namespace Zalnovel.Tools.HCL
 			MetaTextLine states = machine.QueryNode("States");
 			foreach (MetaTextLine state in states.Nodes)
 			{
+				if (state.QueryNode("Transitions") == null) continue;
 				foreach (MetaTextLine trans in state.QueryNode("Transitions").Nodes)
 				{
 					MetaTextLine hdl = trans.QueryNode("Handler");
@@ -241,6 +243,7 @@ namespace Zalnovel.Tools.HCL
 			MetaTextLine states = machine.QueryNode("States");
 			foreach (MetaTextLine state in states.Nodes)
 			{
+				if (state.QueryNode("Transitions") == null) continue;
 				foreach (MetaTextLine trans in state.QueryNode("Transitions").Nodes)
 				{
 					MetaTextLine hdl = trans.QueryNode("Handler");

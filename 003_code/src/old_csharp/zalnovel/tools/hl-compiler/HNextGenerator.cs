@@ -192,6 +192,7 @@ namespace Zalnovel.Tools.HCL {
                 param = param.Substring(0, param.Length - 7);
                 var text = GenerateGetArgument(message, param);
                 text += "  length\n";
+                text += $"  peek\t${FCounter:D2}\n";
                 FIndex.Add(key, FCounter);
                 ++FCounter;
                 return text;
@@ -204,6 +205,7 @@ namespace Zalnovel.Tools.HCL {
                 var text3 = GenerateGetArgument(message, param);
                 text3 += GenerateExpression(text2);
                 text3 += "  get\n";
+                text3 += $"  peek\t${FCounter:D2}\n";
                 FIndex.Add(key, FCounter);
                 ++FCounter;
                 return text3;
@@ -337,7 +339,7 @@ namespace Zalnovel.Tools.HCL {
                 return counter;
             if (section.KeyValue == "*")
                 return counter;
-            for (var index = counter + 1; index < verify.Nodes.Count; ++index) {
+            for (var index = counter; index < verify.Nodes.Count; ++index) {
                 if (verify.Nodes[index].KeyValue != section.KeyValue)
                     return index;
             }
@@ -703,6 +705,7 @@ namespace Zalnovel.Tools.HCL {
                 $"lO{FOneOfLabels + 1:D2}:\n" };
             var str2 = string.Concat(strArray1);
             FOneOfLabels += 2;
+            ++FCounter;
             return str2;
         }
 
