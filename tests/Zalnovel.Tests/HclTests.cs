@@ -79,11 +79,11 @@ namespace Zalnovel.Tests
         }
 
         [Fact]
-        public void OptimizationKeepsEveryReaction()
+        public void ConversionKeepsEveryReaction()
         {
             var module = CopyModule();
             Programs.Write(Path.Combine(module, "handlers.utx"), "Gate\n" +
-                "\tOnStart\n\t\tCall Audit\n\t\t\tLevel : 2\n\t\tCall Audit\n\t\t\tLevel : 3\n\t\tCall Audit\n\t\t\tLevel : 4\n" +
+                "\tOnStart\n\t\tCall Audit\n\t\t\tLevel : 2\n\t\tCall Audit\n\t\t\tLevel : 3\n\t\tCall Audit\n\t\t\tLevel : 4\n\t\tTrace warn\n" +
                 "\tOnReply\n\t\tVerify\n" +
                 "\t\t\t0 : *\n\t\t\t\tPay.Response\n\t\t\t\t\tCode : 1\n\t\t\t\tRaise\n\t\t\t\t\tPay.Seen : 1\n" +
                 "\t\t\t1 : <Host>\n\t\t\t\tPay.Response\n\t\t\t\t\tCode : 0\n\t\t\t\tRaise\n\t\t\t\t\tPay.Done : 1\n" +
@@ -98,12 +98,14 @@ namespace Zalnovel.Tests
                 "\t\t\t\tPay.Check : Idle\n\t\t\t\t\tHandler : OnCheck\n\t\t\t\tPay.Recheck : Idle\n\t\t\t\t\tHandler : OnCheck\n" +
                 "\t\tWaiting\n\t\t\tTransitions\n\t\t\t\tPay.Response : Done\n\t\t\t\t\tHandler : OnReply\n\t\t\t\tPay.Ping : Waiting\n\t\t\t\t\tHandler : OnPing\n" +
                 "\t\tDone\n\t\t\tIsEndState : True\n\tOptions\n"); // a final state has no Transitions
+            Programs.Write(Path.Combine(module, "Templates", "Trace.dsl"), TraceDsl);
             Assert.Equal(0, Hcl(module, "", out _));
 
             var obj = Path.Combine(module, "Debug", "obj");
             var handlers = Programs.Read(Path.Combine(obj, "handlers.utx")).Replace("\r", "");
             Assert.DoesNotContain("Call", handlers);                            // both Calls expanded, in order
             Assert.Contains("\t\tSet\n\t\t\t$C : 4\n", handlers);
+            Assert.Contains("\t\tRaise\n\t\t\tPay.Log : 1\n\t\t\t\tLevel : warn\n", handlers); // the closure's argument
             Assert.Contains("\t\t\t\t\tPay.Other : 1\n", handlers);              // a section of another source stays
             Assert.Contains("\tOnPing : 13\n\t\tSend : $B\n\t\t\tPay.Pong : 1\n\t\tRaise\n\t\t\tPay.Seen : 2\n", handlers);
             Assert.Contains("\t\t\t\t\tPay.Checked : 2", handlers);              // a section without a condition
@@ -111,6 +113,20 @@ namespace Zalnovel.Tests
             Assert.Contains("\t\t\t\tDefault : Idle\n\t\t\t\t\tHandler : Hlr4\n\t\t\t\tPay.Refused : Idle\n\t\t\t\t\tHandler : Hlr5\n",
                 Programs.Read(Path.Combine(obj, "Gate.utx")).Replace("\r", ""));
             Assert.Contains("\tHlr4 : 1\n\t\tPay.Error : 1\n\tHlr5 : 1\n\t\tPay.Error : 2", handlers);
+        }
+
+        const string TraceDsl = "DSL : Trace *\nFormat : <level>\nTemplate\n\tRaise\n\t\tPay.Log : 1\n\t\t\tLevel : level\n";
+
+        [Fact]
+        public void DslClosureTemplateTakesItsArguments()
+        {
+            var file = Path.Combine(Programs.TempDir(), "Trace.dsl");
+            Programs.Write(file, TraceDsl);
+            var template = Core.DslTemplate.Load(file);
+            Assert.Equal("Trace", template.DslString);
+            var handler = Tree("H\n\tTrace warn\n");
+            template.Transform(handler.Nodes[0], null);
+            Assert.Equal("Raise\n\tPay.Log : 1\n\t\tLevel : warn", handler.Nodes[0].Serialize("").Trim().Replace("\r", ""));
         }
 
         static MetaTextLine Tree(string text)

@@ -14,7 +14,8 @@ namespace Zalnovel.Tests
         {
             var output = Programs.TempDir();
             var example = Path.Combine(Programs.Root, "examples", "mvmasm");
-            Programs.Run("mvmasm", $"\"{output}\" \"{example}/example.hasm\" \"{example}/system.def\"", out _);
+            Programs.Run("mvmasm", $"\"{output}\" \"{example}/example.hasm\" \"{example}/system.def\"", out var log);
+            Assert.DoesNotContain("[FATAL]", log); // each function starts at its address in the table
 
             Assert.Equal("Main : 0\nHelper : 33\n", File.ReadAllText(Path.Combine(output, "code.def")));
             var main = File.ReadAllText(Path.Combine(output, "Main.hasm"));
@@ -56,6 +57,7 @@ namespace Zalnovel.Tests
         [InlineData("  message\t3\n  send\n  end", "0000:\ttransmit\t3\n0001:\tend\n")]
         [InlineData("  lds\t\"A\"\n  get\n  lds\t\"A\"\n  set\n  end", "0000:\targcopy\t\"A\"\n0001:\tend\n")]
         [InlineData("  lds\tTrue\n  njump\tl01\n  lds\t1\nl01:\n  end", "0000:\tlds\t1\n0001:\tend\n")] // never-fired jump
+        [InlineData("  push\t$01\nl01:\n  jump\tl02\nl02:\n  push\t$02\n  njump\tl01\n  end", "0000:\tpush\t$01\n0001:\tpush\t$02\n0002:\tnjump\t-1\n0003:\tend\n")] // a removed backward jump target
         public void OptimizerPasses(string body, string listing)
         {
             Assert.Equal(listing, Optimize(body));

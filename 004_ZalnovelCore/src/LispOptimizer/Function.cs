@@ -747,7 +747,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
                 if (IsJump(this.CodeSegment[j]))
                 {
                     int value = int.Parse(this.CodeSegment[j].Argument);
-                    if (j + value < i)
+                    if (j + value <= i)
                     {
                         value++;
                         this.CodeSegment[j].Argument = value.ToString();

@@ -34,19 +34,19 @@ namespace Zalnovel.Core
         {
             get
             {
-                FDslString = FBody.QueryNode( "DSL" ).KeyValue;
+                var dslString = FBody.QueryNode( "DSL" ).KeyValue;
 
                 // Generalize
-                if ( FDslString.EndsWith( "..." ) )
+                if ( dslString.EndsWith( "..." ) )
                 {
-                    return FDslString.Substring( 0, FDslString.Length - 3 ).Trim();
+                    return dslString.Substring( 0, dslString.Length - 3 ).Trim();
                 }
-                else if ( FDslString.EndsWith( "*" ) )
+                else if ( dslString.EndsWith( "*" ) )
                 {
-                    return FDslString.Substring( 0, FDslString.Length - 1 ).Trim();
+                    return dslString.Substring( 0, dslString.Length - 1 ).Trim();
                 }
 
-                return FDslString;
+                return dslString;
             }
         }
 
@@ -743,6 +743,7 @@ namespace Zalnovel.Core
                             }
                             else
                             {
+                                i--; // на закрывающей скобке
                                 var s = format.Substring( index, i + 1 - index );
                                 result = result + "(?" + s + ".*)";
                             }

@@ -84,7 +84,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
             {
                 int pointer = ret.Count;
                 var check = RequestAddress(f.Name);
-                if (check != (pointer - 5)) Console.WriteLine("[FATAL] Ошибка вычисления адреса (неверный call) {0}", f.Name);
+                if (check != pointer) Console.WriteLine("[FATAL] Ошибка вычисления адреса (неверный call) {0}", f.Name);
                 ret.AddRange(f.GenerateByteCode(this));
                 if (ret.Count != (pointer + f.CodeSegmentSize())) Console.WriteLine("[FATAL] Ошибка вычисления размера сегмента кода {0}", f.Name);
             }
