@@ -103,7 +103,7 @@ namespace Zalnovel.Tests
 
             var obj = Path.Combine(module, "Debug", "obj");
             var handlers = Programs.Read(Path.Combine(obj, "handlers.utx")).Replace("\r", "");
-            Assert.DoesNotContain("Call", handlers);                            // both Calls expanded, in order
+            Assert.DoesNotContain("Call", handlers);                            // every Call expanded, in order
             Assert.Contains("\t\tSet\n\t\t\t$C : 4\n", handlers);
             Assert.Contains("\t\tRaise\n\t\t\tPay.Log : 1\n\t\t\t\tLevel : warn\n", handlers); // the closure's argument
             Assert.Contains("\t\t\t\t\tPay.Other : 1\n", handlers);              // a section of another source stays
