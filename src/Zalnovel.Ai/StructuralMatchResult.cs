@@ -50,7 +50,7 @@ namespace Zalnovel.Ai {
 		internal bool TrySetNode(string variable, MetaTextLine value) {
 			MetaTextLine current;
 			if (NamedNodes.TryGetValue(variable, out current)) {
-				return (object)current == (object)value;
+				return current == value;
 			}
 			NamedNodes.Add(variable, value);
 			return true;

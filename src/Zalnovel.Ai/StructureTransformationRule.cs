@@ -20,8 +20,7 @@ namespace Zalnovel.Ai {
 				FPattern = GetPattern();
 			}
 
-			var pattern = FPattern;
-			var match = StructuralMatch.Match(pattern, root, false);
+			var match = StructuralMatch.Match(FPattern, root, false);
 			if (match != null) {
 				return Fire(root, match);
 			}

@@ -496,7 +496,7 @@ namespace Zalnovel.Tools.HCL
 
 					var opt = machine.QueryNode("Options");
 					opt.KeyValue = "1";
-					opt.AddChildren("Registers", (int)FMaxUsedRegister + 1);
+					opt.AddChildren("Registers", FMaxUsedRegister + 1);
 				}
 
 				LongFile.WriteAllBytes(obj + Path.DirectorySeparatorChar + name + ".utx", Encoding.GetEncoding(1251).GetBytes(body.Serialize("").TrimStart()));

@@ -690,8 +690,7 @@ namespace Zalnovel.Tools.HCL
 				}
 				else if (node.Value.Trim().StartsWith("On "))
 				{
-					var value = node.Value.Trim().Substring(2).Trim();
-					var msg = value;
+					var msg = node.Value.Trim().Substring(2).Trim();
 					FCounter++;
           var cms = new MetaTextLine(0, FCounter.ToString() + " : *");
 					var cms2 = cms.AddNode(msg);

@@ -209,10 +209,10 @@ namespace Zalnovel.Tools.HCL
         {
             foreach (var it in FInjections)
             {
-                var store = it.Item2.QueryNode("Store") ?? it.Item2.AddNode("Store");
-                var existedStore = store.QueryNode(it.Item1) ?? store.AddChildren(it.Item1, "?" + MakeLocalVariableName("ev" + it.Item1));
+                var store = it.ReceiveBlock.QueryNode("Store") ?? it.ReceiveBlock.AddNode("Store");
+                var existedStore = store.QueryNode(it.EventVariable) ?? store.AddChildren(it.EventVariable, "?" + MakeLocalVariableName("ev" + it.EventVariable));
                 string newStoreName = existedStore.KeyValue;
-                it.Item3.Value = Refactor.Replace(it.Item3.Value, "?event." + it.Item1, newStoreName);
+                it.Line.Value = Refactor.Replace(it.Line.Value, "?event." + it.EventVariable, newStoreName);
                 FixParents(handlers);
             }
         }
@@ -327,8 +327,7 @@ namespace Zalnovel.Tools.HCL
                 s = s.Replace(pair.Key, pair.Value);
             }
 
-            var s1 = s;
-            return s1;
+            return s;
         }
 
         private static string UpdateVariable2(string s)
@@ -877,7 +876,7 @@ namespace Zalnovel.Tools.HCL
 
         private static void SendToRegister(string v, int counter)
         {
-            FVariables.Add(v, "$" + ((char)(counter + 65)).ToString());
+            FVariables.Add(v, "$" + (char)('A' + counter));
             FMaxUsedRegister = Math.Max(FMaxUsedRegister, counter);
         }
 

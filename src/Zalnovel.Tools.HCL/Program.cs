@@ -105,16 +105,16 @@ namespace Zalnovel.Tools.HCL
 
         public class InjectionType
         {
-            public InjectionType(string i1, MetaTextLine i2, MetaTextLine i3)
+            public InjectionType(string eventVariable, MetaTextLine receiveBlock, MetaTextLine line)
             {
-                Item1 = i1;
-                Item2 = i2;
-                Item3 = i3;
+                EventVariable = eventVariable;
+                ReceiveBlock = receiveBlock;
+                Line = line;
             }
 
-            public string Item1 { get; set; }
-            public MetaTextLine Item2 { get; set; }
-            public MetaTextLine Item3 { get; set; }
+            public string EventVariable { get; set; }
+            public MetaTextLine ReceiveBlock { get; set; }
+            public MetaTextLine Line { get; set; }
         }
 
         private static readonly Dictionary<string, MetaTextLine> FHandlers = new Dictionary<string, MetaTextLine>();
@@ -823,7 +823,7 @@ namespace Zalnovel.Tools.HCL
             {
                 Console.WriteLine("[ERROR] Ошибка разбора параметров командной строки");
                 CommandLineArgumentsParser.PrintDocumentation<CommandLineArguments>("hcl.exe");
-                return 1879048193;
+                return 0x70000001;
             }
             return Run(ars);
         }
@@ -837,7 +837,7 @@ namespace Zalnovel.Tools.HCL
             }
 
             Console.WriteLine("[ERROR] Неизвестная ошибка");
-            return 1879048192;
+            return 0x70000000;
         }
     }
 }

@@ -13,8 +13,7 @@ namespace Zalnovel.Tools.HCL {
 	}
 	class SentToTargetTransform : StructureTransformationRule {
 		public override MetaTextLine GetPattern() {
-			var r = new MetaTextLine(0, "Send : ?activator.TargetId");
-			return r;
+			return new MetaTextLine(0, "Send : ?activator.TargetId");
 		}
 		public override bool Fire(MetaTextLine root, StructuralMatchResult match) {
 			root.Value = "Raise";
@@ -32,8 +31,7 @@ namespace Zalnovel.Tools.HCL {
 	}
 	class SentSelfTargetTransform2 : StructureTransformationRule {
 		public override MetaTextLine GetPattern() {
-			var r = new MetaTextLine(0, "Send : $Z");
-			return r;
+			return new MetaTextLine(0, "Send : $Z");
 		}
 		public override bool Fire(MetaTextLine root, StructuralMatchResult match) {
 			root.Value = "Raise";
@@ -148,8 +146,7 @@ namespace Zalnovel.Tools.HCL {
 	}
 	class FixRegisters : StructureTransformationRule {
 		public override MetaTextLine GetPattern() {
-			var r = new MetaTextLine(0, "Send : <sm-*>");
-			return r;
+			return new MetaTextLine(0, "Send : <sm-*>");
 		}
 		public override bool Fire(MetaTextLine root, StructuralMatchResult match) {
 			if (root.KeyValue.Length == 4 && root.KeyValue.StartsWith("<$") && root.KeyValue.EndsWith(">")) {
