@@ -306,9 +306,9 @@ namespace Zalnovel.Core
                         break;
                     default:
                         arguments[header.Key] = header.KeyValue;
-                        var node1 = key.QueryNode( header.Key );
-                        if ( node1 != null )
-                            arguments[header.Key] = node1.KeyValue;
+                        var argument = key.QueryNode( header.Key );
+                        if ( argument != null )
+                            arguments[header.Key] = argument.KeyValue;
                         break;
                 }
             }

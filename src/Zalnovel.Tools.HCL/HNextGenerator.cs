@@ -63,15 +63,15 @@ namespace Zalnovel.Tools.HCL {
                        "\n";
 
             ++FCounter;
-            var text2 = "  pop\t$00\n";
-            foreach (MetaTextLine metaTextLine in handler.Nodes) {
-                text2 = InsertSendTo(text2, Self, metaTextLine);
-                text2 += "  send\n";
+            var code = "  pop\t$00\n";
+            foreach (MetaTextLine message in handler.Nodes) {
+                code = InsertSendTo(code, Self, message);
+                code += "  send\n";
             }
-            text2 += "  end\n";
+            code += "  end\n";
             text +=
                 $"  local\t{FCounter}\n";
-            return text + text2;
+            return text + code;
         }
 
         public string ConvertSendHandler(MetaTextLine handler) {
@@ -80,8 +80,8 @@ namespace Zalnovel.Tools.HCL {
                        "\n";
             ++FCounter;
             var code = "  pop\t$00\n";
-            var metaTextLine = handler.QueryNode("Store");
-            if (metaTextLine != null && metaTextLine.KeyValue == "1") {
+            var store = handler.QueryNode("Store");
+            if (store != null && store.KeyValue == "1") {
                 code += "  push\t$00\n";
                 code +=
                     $"  pop\t{Activator}\n";
@@ -97,34 +97,34 @@ namespace Zalnovel.Tools.HCL {
         }
 
         void GenerateRaise(MetaTextLine handler, ref string code) {
-            var metaTextLine = handler.QueryNode("Raise");
-            if (metaTextLine != null) {
-                foreach (MetaTextLine node6 in metaTextLine.Nodes) {
-                    code = InsertSendTo(code, Self, node6);
+            var raise = handler.QueryNode("Raise");
+            if (raise != null) {
+                foreach (MetaTextLine message in raise.Nodes) {
+                    code = InsertSendTo(code, Self, message);
                     code = code + "  send\n";
                 }
             }
         }
 
         void GenerateSend(MetaTextLine handler, ref string code) {
-            var metaTextLine = handler.QueryNode("Send");
-            if (metaTextLine != null) {
-                if (string.IsNullOrEmpty(metaTextLine.KeyValue)) {
-                    foreach (MetaTextLine node1 in metaTextLine.Nodes) {
-                        foreach (MetaTextLine node2 in node1.Nodes) {
+            var send = handler.QueryNode("Send");
+            if (send != null) {
+                if (string.IsNullOrEmpty(send.KeyValue)) {
+                    foreach (MetaTextLine section in send.Nodes) {
+                        foreach (MetaTextLine message in section.Nodes) {
                             code = code + $"lSS{FSends:D2}:\n";
-                            var strArray = node1.KeyValue.Split(',');
-                            switch (strArray.Length) {
+                            var parts = section.KeyValue.Split(',');
+                            switch (parts.Length) {
                                 case 1:
-                                    code = InsertSendTo(code, node1.KeyValue, node2);
+                                    code = InsertSendTo(code, section.KeyValue, message);
                                     code = code + "  send\n";
                                     break;
                                 case 2:
                                     break;
                                 case 3:
-                                    code += Convert(strArray[2].Trim());
+                                    code += Convert(parts[2].Trim());
                                     code += $"  njump\tlSS{FSends + 1:D2}\n";
-                                    code = InsertSendTo(code, strArray[0].Trim(), node2);
+                                    code = InsertSendTo(code, parts[0].Trim(), message);
                                     code = code + "  send\n";
                                     break;
                             }
@@ -137,8 +137,8 @@ namespace Zalnovel.Tools.HCL {
                     }
                 }
                 else {
-                    foreach (MetaTextLine node in metaTextLine.Nodes) {
-                        code = InsertSendTo(code, metaTextLine.KeyValue, node);
+                    foreach (MetaTextLine node in send.Nodes) {
+                        code = InsertSendTo(code, send.KeyValue, node);
                         code = code + "  send\n";
                     }
                 }
@@ -150,20 +150,20 @@ namespace Zalnovel.Tools.HCL {
         }
 
         static void GenerateSet(MetaTextLine handler, ref string code) {
-            var metaTextLine = handler.QueryNode("Set");
-            if (metaTextLine != null) {
-                if (!string.IsNullOrEmpty(metaTextLine.KeyValue)) {
-                    if (metaTextLine.KeyValue == "?activator.Properties") {
+            var set = handler.QueryNode("Set");
+            if (set != null) {
+                if (!string.IsNullOrEmpty(set.KeyValue)) {
+                    if (set.KeyValue == "?activator.Properties") {
                         code += FIsActivator ? "  push\t$00\n" : $"  push\t{Activator}\n";
                         code += "  lds\tProperties\n";
                         code += "  get\n";
                     }
                     else
                         code +=
-                            $"  push\t{ConvertRegisterName(metaTextLine.KeyValue)}\n";
+                            $"  push\t{ConvertRegisterName(set.KeyValue)}\n";
                     code += "  load\n";
                 }
-                foreach (MetaTextLine node in metaTextLine.Nodes) {
+                foreach (MetaTextLine node in set.Nodes) {
                     code += Convert(node.KeyValue);
                     code +=
                         $"  pop\t{ConvertRegisterName(node.Key)}\n";
@@ -172,9 +172,9 @@ namespace Zalnovel.Tools.HCL {
         }
 
         static void GenerateStore(MetaTextLine handler, ref string code) {
-            var metaTextLine = handler.QueryNode("Store");
-            if (metaTextLine != null) {
-                foreach (MetaTextLine node in metaTextLine.Nodes) {
+            var store = handler.QueryNode("Store");
+            if (store != null) {
+                foreach (MetaTextLine node in store.Nodes) {
                     code += GenerateGetArgument("$00", node.Key);
                     code +=
                         $"  pop\t{ConvertRegisterName(node.KeyValue)}\n";
@@ -184,8 +184,8 @@ namespace Zalnovel.Tools.HCL {
 
         static string GenerateGetArgument(string message, string param) {
             var key = $"{message}.{param}";
-            if (FIndex.TryGetValue(key, out var num))
-                return $"  push\t${num:D2}\n";
+            if (FIndex.TryGetValue(key, out var register))
+                return $"  push\t${register:D2}\n";
             if (param == "SourceId")
                 param = "-2";
             if (param.EndsWith(".Length")) {
@@ -198,27 +198,26 @@ namespace Zalnovel.Tools.HCL {
                 return text;
             }
             if (H.IsIndexAccessExpression(param)) {
-                var num2 = param.IndexOf("[");
-                var text2 =
-                    param.Substring(num2 + 1, param.Length - num2 - 2);
-                param = param.Substring(0, num2);
-                var text3 = GenerateGetArgument(message, param);
-                text3 += GenerateExpression(text2);
-                text3 += "  get\n";
-                text3 += $"  peek\t${FCounter:D2}\n";
+                var bracket = param.IndexOf("[");
+                var index =
+                    param.Substring(bracket + 1, param.Length - bracket - 2);
+                param = param.Substring(0, bracket);
+                var text = GenerateGetArgument(message, param);
+                text += GenerateExpression(index);
+                text += "  get\n";
+                text += $"  peek\t${FCounter:D2}\n";
                 FIndex.Add(key, FCounter);
                 ++FCounter;
-                return text3;
+                return text;
             }
-            var text4 = $"  push\t{message}\n";
-            var text6 = text4 + $"  lds\t{param}\n" + "  get\n";
-            text6 +=
+            var code = $"  push\t{message}\n" + $"  lds\t{param}\n" + "  get\n";
+            code +=
                 $"  peek\t${FCounter:D2}\n";
             FIndex.Add(key, FCounter);
             if (FIndexCopy.Count < FBorder)
                 FIndexCopy.Add(key, FCounter);
             ++FCounter;
-            return text6;
+            return code;
         }
 
         public string ConvertVerifyHandler(MetaTextLine handler) {
@@ -230,92 +229,92 @@ namespace Zalnovel.Tools.HCL {
             FBorder = 1000;
             GenerateStore(handler, ref code);
             FBorder = FIndexCopy.Count + 1;
-            var metaTextLine1 = handler.QueryNode("Store");
-            if (metaTextLine1 != null && metaTextLine1.KeyValue == "1") {
+            var store = handler.QueryNode("Store");
+            if (store != null && store.KeyValue == "1") {
                 code += "  push\t$00\n";
                 code +=
                     $"  pop\t{Activator}\n";
             }
-            var num1 = 0;
-            var num2 = 0;
-            var metaTextLine2 = handler.QueryNode("Verify");
-            if (metaTextLine2 != null) {
-                var str = "hclhcl";
-                foreach (MetaTextLine node1 in metaTextLine2.Nodes) {
-                    code += $"l{num1:D2}:\n";
-                    ++num1;
-                    var dictionary = new Dictionary<string, string>();
+            var label = 0;
+            var maxJump = 0;
+            var verify = handler.QueryNode("Verify");
+            if (verify != null) {
+                var source = "hclhcl";
+                foreach (MetaTextLine section in verify.Nodes) {
+                    code += $"l{label:D2}:\n";
+                    ++label;
+                    var setTo = new Dictionary<string, string>();
                     if (FIndex.Count > 1) {
                         FIndex.Clear();
-                        foreach (KeyValuePair<string, int> keyValuePair in FIndexCopy)
-                            FIndex.Add(keyValuePair.Key, keyValuePair.Value);
+                        foreach (KeyValuePair<string, int> pair in FIndexCopy)
+                            FIndex.Add(pair.Key, pair.Value);
                     }
-                    if (node1.KeyValue == "-") {
-                        foreach (MetaTextLine node3 in node1.Nodes) {
-                            if (!H.IsKeyword(node3.Key)) {
-                                code += Convert(node3.Key);
-                                if (node3.KeyValue == "") node3.KeyValue = "null";
-                                code += Convert(node3.KeyValue);
-                                if (!IsVerificator(node3.KeyValue))
+                    if (section.KeyValue == "-") {
+                        foreach (MetaTextLine condition in section.Nodes) {
+                            if (!H.IsKeyword(condition.Key)) {
+                                code += Convert(condition.Key);
+                                if (condition.KeyValue == "") condition.KeyValue = "null";
+                                code += Convert(condition.KeyValue);
+                                if (!IsVerificator(condition.KeyValue))
                                     code += "  eq\t2\n";
                                 code +=
-                                    $"  njump\tl{num1:D2}\n";
-                                num2 = Math.Max(num2, num1);
+                                    $"  njump\tl{label:D2}\n";
+                                maxJump = Math.Max(maxJump, label);
                             }
                         }
                     }
                     else {
-                        if (node1.KeyValue != "*" && str != node1.KeyValue) {
+                        if (section.KeyValue != "*" && source != section.KeyValue) {
                             code += GenerateGetArgument("$00", "SourceId");
-                            code += Convert(node1.KeyValue);
+                            code += Convert(section.KeyValue);
                             code += "  eq\t2\n";
                             code +=
-                                $"  njump\tl{FindNextSectionLabelOnSourceFilter(num1, metaTextLine2, node1):D2}\n";
-                            num2 = Math.Max(num2, num1);
-                            str = node1.KeyValue;
+                                $"  njump\tl{FindNextSectionLabelOnSourceFilter(label, verify, section):D2}\n";
+                            maxJump = Math.Max(maxJump, label);
+                            source = section.KeyValue;
                         }
-                        foreach (MetaTextLine node2 in node1.Nodes) {
-                            if (!H.IsKeyword(node2.Key)) {
-                                foreach (MetaTextLine node3 in node2.Nodes) {
-                                    code += GenerateGetArgument("$00", node3.Key);
-                                    var metaTextLine3 = node3.QueryNode("SetTo");
-                                    if (metaTextLine3 != null) {
+                        foreach (MetaTextLine activator in section.Nodes) {
+                            if (!H.IsKeyword(activator.Key)) {
+                                foreach (MetaTextLine argument in activator.Nodes) {
+                                    code += GenerateGetArgument("$00", argument.Key);
+                                    var target = argument.QueryNode("SetTo");
+                                    if (target != null) {
                                         code +=
                                             $"  peek\t${FCounter:D2}\n";
-                                        dictionary.Add(
-                                            $"${FCounter:D2}", metaTextLine3.KeyValue);
+                                        setTo.Add(
+                                            $"${FCounter:D2}", target.KeyValue);
                                         ++FCounter;
                                     }
-                                    if (node3.KeyValue == "") node3.KeyValue = "null";
-                                    code += Convert(node3.KeyValue);
-                                    if (!IsVerificator(node3.KeyValue))
+                                    if (argument.KeyValue == "") argument.KeyValue = "null";
+                                    code += Convert(argument.KeyValue);
+                                    if (!IsVerificator(argument.KeyValue))
                                         code += "  eq\t2\n";
-                                    var num3 = FindNextSectionLabel(num1, metaTextLine2, node3);
+                                    var next = FindNextSectionLabel(label, verify, argument);
                                     code +=
-                                        $"  njump\tl{num3:D2}\n";
-                                    num2 = Math.Max(num2, num3);
+                                        $"  njump\tl{next:D2}\n";
+                                    maxJump = Math.Max(maxJump, next);
                                 }
                             }
                         }
                     }
-                    foreach (KeyValuePair<string, string> keyValuePair in dictionary) {
+                    foreach (KeyValuePair<string, string> pair in setTo) {
                         code +=
-                            $"  push\t{keyValuePair.Key}\n";
-                        if (H.IsRegister(keyValuePair.Value))
+                            $"  push\t{pair.Key}\n";
+                        if (H.IsRegister(pair.Value))
                             code +=
-                                $"  pop\t{ConvertRegisterName(keyValuePair.Value)}\n";
+                                $"  pop\t{ConvertRegisterName(pair.Value)}\n";
                         else
                             code +=
-                                $"  pop\t{keyValuePair.Value}\n";
+                                $"  pop\t{pair.Value}\n";
                     }
-                    GenerateStore(node1, ref code);
-                    GenerateSet(node1, ref code);
-                    GenerateSend(node1, ref code);
-                    GenerateRaise(node1, ref code);
+                    GenerateStore(section, ref code);
+                    GenerateSet(section, ref code);
+                    GenerateSend(section, ref code);
+                    GenerateRaise(section, ref code);
                     code += "  end\n";
                 }
-                code += $"l{num1.ToString().PadLeft(2, '0')}:\n";
-                if (metaTextLine2.Nodes.Count == 0 || num2 == num1)
+                code += $"l{label.ToString().PadLeft(2, '0')}:\n";
+                if (verify.Nodes.Count == 0 || maxJump == label)
                     code += "  end\n";
             }
             else {
@@ -347,35 +346,35 @@ namespace Zalnovel.Tools.HCL {
         }
 
         int FindNextSectionLabel(int counter, MetaTextLine verify, MetaTextLine arg) {
-            var dictionary = new Dictionary<string, string>();
+            var siblings = new Dictionary<string, string>();
             for (var index = 0;
                 index < arg.Parent.Nodes.Count && !ReferenceEquals(arg.Parent.Nodes[index], arg);
                 ++index)
-                dictionary.Add(arg.Parent.Nodes[index].Key, arg.Parent.Nodes[index].KeyValue);
+                siblings.Add(arg.Parent.Nodes[index].Key, arg.Parent.Nodes[index].KeyValue);
             if (counter >= verify.Nodes.Count)
                 return counter;
             for (var idx = counter; idx < verify.Nodes.Count; ++idx) {
                 var parent = verify.Nodes[idx].QueryNode(arg.Parent.Key);
                 if (parent == null || parent.KeyValue != arg.Parent.KeyValue)
                     return idx;
-                var metaTextLine = parent.QueryNode(arg.Key);
-                if (metaTextLine != null &&
-                    MetaTextLine.IsEqual(metaTextLine, arg))
+                var same = parent.QueryNode(arg.Key);
+                if (same != null &&
+                    MetaTextLine.IsEqual(same, arg))
                     continue;
 
-                var flag = false;
-                foreach (var sibling in dictionary) {
-                    var metaTextLine2 = parent.QueryNode(sibling.Key);
-                    if (metaTextLine2 != null) {
-                        if (IsInvalidated(metaTextLine2.KeyValue, sibling.Value)) {
-                            flag = true;
+                var invalidated = false;
+                foreach (var sibling in siblings) {
+                    var late = parent.QueryNode(sibling.Key);
+                    if (late != null) {
+                        if (IsInvalidated(late.KeyValue, sibling.Value)) {
+                            invalidated = true;
                             break;
                         }
                     } else {
                         break;
                     }
                 }
-                if (!flag)
+                if (!invalidated)
                     return idx;
             }
             return verify.NodesCount;
@@ -384,11 +383,11 @@ namespace Zalnovel.Tools.HCL {
         private bool IsInvalidated(string late, string known) {
             if (MetaText.IsLambda(late)) {
                 if (MetaText.IsLambda(known)) {
-                    var functionCall1 = H.ParseFunctionCall(late);
-                    var functionCall2 = H.ParseFunctionCall(known);
-                    if (functionCall1.Function == "L" && functionCall2.Function == "L") {
-                        foreach (var argument in functionCall1.Arguments) {
-                            if (functionCall2.Arguments.Contains(argument))
+                    var lateCall = H.ParseFunctionCall(late);
+                    var knownCall = H.ParseFunctionCall(known);
+                    if (lateCall.Function == "L" && knownCall.Function == "L") {
+                        foreach (var argument in lateCall.Arguments) {
+                            if (knownCall.Arguments.Contains(argument))
                                 return false;
                         }
                     }
@@ -427,16 +426,16 @@ namespace Zalnovel.Tools.HCL {
             }
 
             code += $"  message\t{Messages.RegisterMessage(msg)}\n";
-            foreach (MetaTextLine node1 in msg.Nodes) {
-                if (IsConstant(node1.KeyValue)) continue;
+            foreach (MetaTextLine field in msg.Nodes) {
+                if (IsConstant(field.KeyValue)) continue;
 
-                code += Convert(node1.KeyValue);
-                var metaTextLine = node1.QueryNode("SetTo");
-                if (metaTextLine != null) {
-                    if (H.IsRegister(metaTextLine.KeyValue))
-                        code += $"  peek\t{ConvertRegisterName(metaTextLine.KeyValue)}\n";
+                code += Convert(field.KeyValue);
+                var setTo = field.QueryNode("SetTo");
+                if (setTo != null) {
+                    if (H.IsRegister(setTo.KeyValue))
+                        code += $"  peek\t{ConvertRegisterName(setTo.KeyValue)}\n";
                 }
-                code += $"  lds\t{node1.Key}\n";
+                code += $"  lds\t{field.Key}\n";
                 code += "  set\n";
             }
             return code;
@@ -464,12 +463,9 @@ namespace Zalnovel.Tools.HCL {
                 text += "  get\n";
                 return text + GenerateGet(expr.Substring(index + 1));
             }
-            if (expr == "Length") {
-                const string str1 = "  length\n";
-                return str1;
-            }
-            var str2 = $"  lds\t{expr}\n";
-            return str2 + "  get\n";
+            if (expr == "Length")
+                return "  length\n";
+            return $"  lds\t{expr}\n" + "  get\n";
         }
 
         public static string Convert(string data) {
@@ -484,14 +480,14 @@ namespace Zalnovel.Tools.HCL {
                 return text + GenerateGet(data.Substring(11));
             }
             if (H.IsIndexAccessExpression(data)) {
-                var num = data.IndexOf("[", StringComparison.Ordinal);
-                var text2 =
-                    data.Substring(num + 1, data.Length - num - 2);
-                data = data.Substring(0, num);
-                var text3 = Convert(data);
-                text3 += GenerateExpression(text2);
-                text3 += "  get\n";
-                return text3;
+                var bracket = data.IndexOf("[", StringComparison.Ordinal);
+                var index =
+                    data.Substring(bracket + 1, data.Length - bracket - 2);
+                data = data.Substring(0, bracket);
+                var text = Convert(data);
+                text += GenerateExpression(index);
+                text += "  get\n";
+                return text;
             }
             if (MetaText.IsLambda(data)) {
                 var functionCall = H.ParseFunctionCall(data);
@@ -688,49 +684,42 @@ namespace Zalnovel.Tools.HCL {
         static string GenerateOneOfCheck(IList<string> values) {
             var str = $"  pop\t${FCounter:D2}\n";
             var oneOfLabels = FOneOfLabels;
-            foreach (var str1 in values) {
+            foreach (var value in values) {
                 str +=
                     $"lO{FOneOfLabels:D2}:\n";
                 str +=
                     $"  push\t${FCounter:D2}\n";
-                str += Convert(str1);
+                str += Convert(value);
                 str += "  eq\t2\n";
                 str +=
                     $"  cjump\tlO{oneOfLabels + values.Count:D2}\n";
                 ++FOneOfLabels;
             }
-            var text1 = str + "  lds\tFalse\n";
-            string[] strArray1 = { text1, $"  jump\tlO{FOneOfLabels + 1:D2}\n",
-                $"lO{FOneOfLabels:D2}:\n", "  lds\tTrue\n",
-                $"lO{FOneOfLabels + 1:D2}:\n" };
-            var str2 = string.Concat(strArray1);
+            str += "  lds\tFalse\n" + $"  jump\tlO{FOneOfLabels + 1:D2}\n" +
+                $"lO{FOneOfLabels:D2}:\n" + "  lds\tTrue\n" +
+                $"lO{FOneOfLabels + 1:D2}:\n";
             FOneOfLabels += 2;
             ++FCounter;
-            return str2;
+            return str;
         }
 
         static string GenerateRangeCheck(string l, string u) {
-            var str1 = "";
-            if (u == "..)") {
-                var text1 = str1 + $"  lds\t{l.Substring(1)}\n";
-                return text1 + (l.StartsWith("[") ? "  ge\n" : "  gr\n");
-            }
+            if (u == "..)")
+                return $"  lds\t{l.Substring(1)}\n" + (l.StartsWith("[") ? "  ge\n" : "  gr\n");
 
-            var str2 = str1 + $"  peek\t${FCounter:D2}\n";
-            var str3 = str2 +
-                       $"  lds\t{l.Substring(1)}\n";
-            var str4 = str3 + (l.StartsWith("[") ? "  ge\n" : "  gr\n");
-            var str5 = str4 +
-                $"  push\t${FCounter:D2}\n";
-            var str6 = str5 + $"  lds\t{u.Substring(0, u.Length - 1)}\n";
-            var str7 = str6 + (u.EndsWith("]") ? "  le\n" : "  ls\n");
+            var str = $"  peek\t${FCounter:D2}\n";
+            str += $"  lds\t{l.Substring(1)}\n";
+            str += l.StartsWith("[") ? "  ge\n" : "  gr\n";
+            str += $"  push\t${FCounter:D2}\n";
+            str += $"  lds\t{u.Substring(0, u.Length - 1)}\n";
+            str += u.EndsWith("]") ? "  le\n" : "  ls\n";
             ++FCounter;
-            return str7 + "  mul\t2\n";
+            return str + "  mul\t2\n";
         }
 
         static string ConvertRegisterName(string data) {
-            var num = data[1] - 'A';
-            return "#" + num.ToString().PadLeft(2, '0');
+            var index = data[1] - 'A';
+            return "#" + index.ToString().PadLeft(2, '0');
         }
 
         public static bool IsConstant(string value) {
