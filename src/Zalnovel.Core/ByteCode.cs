@@ -25,12 +25,12 @@ namespace Zalnovel.Core {
 
 		public static void AppendVariant(List<byte> data, string value) {
 			if (value == "True") {
-				data.Add(6); // bool true
+				data.Add((byte)VariantType.BOOLEAN_TRUE);
 				return;
 			}
 
 			if (value == "False") {
-				data.Add(7); // bool false
+				data.Add((byte)VariantType.BOOLEAN_FALSE);
 				return;
 			}
 
