@@ -844,10 +844,10 @@ namespace Zalnovel.Tools.HCL
 
 		private static bool CanBeInlined(string p, MetaTextLine reaction)
 		{
-			return !IsLocalVariableUsedIn2NdLevelBlock(reaction, p);
+			return !IsLocalVariableUsedIn2ndLevelBlock(reaction, p);
 		}
 
-		private static bool IsLocalVariableUsedIn2NdLevelBlock(MetaTextLine instr, string variable)
+		private static bool IsLocalVariableUsedIn2ndLevelBlock(MetaTextLine instr, string variable)
 		{
 			MetaTextLine send = instr.QueryNode("Send") ?? instr.QueryNode("Raise");
 			if (send == null)

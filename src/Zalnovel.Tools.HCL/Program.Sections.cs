@@ -46,10 +46,10 @@ namespace Zalnovel.Tools.HCL
 			return false;
 		}
 
-		private static bool DetectConditionsConflict(IEnumerable<string> s1a, IEnumerable<string> s2A)
+		private static bool DetectConditionsConflict(IEnumerable<string> s1a, IEnumerable<string> s2a)
 		{
 			HashSet<string> first = new HashSet<string>(s1a);
-			foreach (string name in s2A)
+			foreach (string name in s2a)
 			{
 				if (first.Contains(name))
 				{
@@ -492,7 +492,7 @@ namespace Zalnovel.Tools.HCL
 					conditions.Add(node);
 				}
 			}
-			section.RemoveNodes((IEnumerable<MetaTextLine>)conditions);
+			section.RemoveNodes(conditions);
 			section.AddRange(unifiedcheck);
 		}
 

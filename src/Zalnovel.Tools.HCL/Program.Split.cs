@@ -514,7 +514,7 @@ namespace Zalnovel.Tools.HCL
                 first_handler = handlers.AddChildren(QueryNewHandlerName(), "2");
             else
                 first_handler = handlers.AddChildren(QueryNewHandlerName(), "1");
-            first_handler.AddRange(Extract1StSection(handler));
+            first_handler.AddRange(Extract1stSection(handler));
             return first_handler.Key;
         }
 
@@ -533,7 +533,7 @@ namespace Zalnovel.Tools.HCL
             return second_handler.Key;
         }
 
-        private static List<MetaTextLine> Extract1StSection(MetaTextLine handler)
+        private static List<MetaTextLine> Extract1stSection(MetaTextLine handler)
         {
             List<MetaTextLine> result = new List<MetaTextLine>();
             foreach (MetaTextLine l in handler.Nodes)
