@@ -167,6 +167,7 @@ namespace Zalnovel.Model {
 
     public MetaTextLine Clone() {
       var copy = new MetaTextLine(Index, Key, KeyValue);
+      if (Parent == this) copy.Parent = copy;
       foreach (var node in FNodes) copy.AddChildren(node.Clone());
       return copy;
     }

@@ -26,6 +26,7 @@ namespace Zalnovel.Parsing {
           lines = reader.ReadToEnd().Replace("\r\n", "\n").Split('\n');
       }
       catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException) {
+        if (logger != null) logger.RegisterMessage(Severity.Error, "Не удалось прочитать файл: " + e.Message);
         return null;
       }
 

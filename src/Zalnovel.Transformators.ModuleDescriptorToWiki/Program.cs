@@ -14,6 +14,7 @@ namespace Zalnovel.Transformators.ModuleDescriptorToWiki {
       var fname = args.ModuleDescriptor;
       var root  = MetaTextParser.ParseFile(fname, Terminator.Instance);
       if (root != null) {
+        File.Delete(args.Output);
         foreach (var line in root.Nodes) {
           if (line.Key != "<root>") {
             ExportDescriptor(line, Path.GetDirectoryName(Path.GetFullPath(fname)), args.Output, args.Goal);
@@ -27,7 +28,7 @@ namespace Zalnovel.Transformators.ModuleDescriptorToWiki {
     }
 
     private static void ExportDescriptor(MetaTextLine l, string root, string p, string goal) {
-      using (var w = new WikiTextWriter(File.Open(p, FileMode.Create), Encoding.GetEncoding(1251))) {
+      using (var w = new WikiTextWriter(File.Open(p, FileMode.Append), Encoding.GetEncoding(1251))) {
         w.WriteHeader("Модуль " + l.Key + ", по цели " + goal);
 
         WriteDescription(w, l.QueryNode("Description"));

@@ -48,8 +48,14 @@ namespace Zalnovel.Tests
         {
             var dir = Programs.TempDir();
             var page = Path.Combine(dir, "gate.wiki");
-            Assert.Equal(0, Programs.Run("mcl", $"\"{CopyExample(dir)}\" \"{page}\" g-12", out _));
-            Assert.DoesNotContain("Автомат", Programs.Read(page));
+            var descriptor = CopyExample(dir);
+            // a second module: its page follows the first in the same file
+            Programs.Write(descriptor, Programs.Read(descriptor) + "\nEldavel.Libraries.Crypto\n\tDescription : Шифрование\n");
+            Assert.Equal(0, Programs.Run("mcl", $"\"{descriptor}\" \"{page}\" g-12", out _));
+            var text = Programs.Read(page);
+            Assert.DoesNotContain("Автомат", text);
+            Assert.Contains("Модуль Eldavel.Payments.Gate, по цели g-12", text);
+            Assert.Contains("Модуль Eldavel.Libraries.Crypto, по цели g-12", text);
         }
 
         [Fact]

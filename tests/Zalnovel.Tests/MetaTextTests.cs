@@ -31,7 +31,10 @@ namespace Zalnovel.Tests
             var copy = Path.Combine(dir, "b.utx");
             Programs.Write(copy, root.Serialize("").TrimStart());
             Assert.True(MetaTextLine.IsEqual(root, MetaTextParser.ParseFile(copy)));
-            Assert.Null(MetaTextParser.ParseFile(Path.Combine(dir, "missing.utx")));
+            Assert.Equal(root.Serialize(""), root.Clone().Serialize(""));
+            var log = new RecordingStream();
+            Assert.Null(MetaTextParser.ParseFile(Path.Combine(dir, "missing.utx"), log));
+            Assert.StartsWith("Error Не удалось прочитать файл", Assert.Single(log.Records));
         }
 
         [Fact]
