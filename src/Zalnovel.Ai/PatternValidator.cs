@@ -160,7 +160,7 @@ namespace Zalnovel.Ai {
 
 			var value = p.QueryNode("Value");
 			if (value != null && !Match(match, MetaTextSelectionMode.Value, value.KeyValue, reporter)) {
-				ReportMessage(value, root, reporter);
+				ReportMessage(value, match, reporter, MetaTextSelectionMode.Value);
 			}
 			var marker = p.QueryNode("Marker");
 			if (marker != null) {

@@ -666,6 +666,7 @@ namespace Zalnovel.Tools.HCL {
                 str +=
                     $"  push\t${FCounter:D2}\n";
                 str = expr != "Length" ? str + Convert(expr) + "  get\n" : str + "  length\n";
+                ++FCounter;
                 return str + "  sub\t2\n";
             }
             if (!idx.Contains("+")) return $"  lds\t{idx}\n";
@@ -677,6 +678,7 @@ namespace Zalnovel.Tools.HCL {
                 str +=
                     $"  push\t${FCounter:D2}\n";
                 str = expr != "Length" ? str + Convert(expr) + "  get\n" : str + "  length\n";
+                ++FCounter;
                 return str + "  add\t2\n";
             }
         }

@@ -60,7 +60,7 @@ namespace Zalnovel.Tools.HCL
 					Console.WriteLine("[FATAL] " + e.ToString());
 					Console.WriteLine("[HCL] Ожидаем 1 секунду и повторяем попытку");
 					Thread.Sleep(1000);
-					LongFile.Copy(file, obj + Path.DirectorySeparatorChar +  Path.GetFileName(file));
+					LongFile.Copy(file, obj + Path.DirectorySeparatorChar +  Path.GetFileName(file), true);
 				}
 
 			MetaTextLine handlers = MetaTextParser.ParseFile(root + Path.DirectorySeparatorChar + "handlers.utx", null);
@@ -550,7 +550,7 @@ namespace Zalnovel.Tools.HCL
 					Console.WriteLine("[FATAL] " + e.ToString());
 					Console.WriteLine("[HCL] Ожидаем 1 секунду и повторяем попытку");
 					Thread.Sleep(1000);
-					LongFile.Copy(file, target + Path.DirectorySeparatorChar + Path.GetFileName(file));
+					LongFile.Copy(file, target + Path.DirectorySeparatorChar + Path.GetFileName(file), true);
 				}
 
 			foreach (var file in Directory.GetFiles(root, "*.href"))
@@ -563,7 +563,7 @@ namespace Zalnovel.Tools.HCL
 					Console.WriteLine("[FATAL] " + e.ToString());
 					Console.WriteLine("[HCL] Ожидаем 1 секунду и повторяем попытку");
 					Thread.Sleep(1000);
-					LongFile.Copy(file, target + Path.DirectorySeparatorChar + Path.GetFileName(file));
+					LongFile.Copy(file, target + Path.DirectorySeparatorChar + Path.GetFileName(file), true);
 				}
 		}
 
@@ -748,7 +748,7 @@ namespace Zalnovel.Tools.HCL
 			if (!string.IsNullOrEmpty(FToolchainRoot))
 				Tool.Execute(FToolchainRoot + string.Format("{0}mvmasm.exe", Path.DirectorySeparatorChar), string.Format("\"{0}\" {1}", target, arguments));
 			else
-				Tool.Execute(string.Format("{0}mvmasm.exe", Path.DirectorySeparatorChar), string.Format("\"{0}\" {1}", target, arguments));
+				Tool.Execute("mvmasm.exe", string.Format("\"{0}\" {1}", target, arguments));
 		}
 
 		/// <summary>
@@ -759,7 +759,7 @@ namespace Zalnovel.Tools.HCL
 			if (!string.IsNullOrEmpty(FToolchainRoot))
 				Tool.Execute(FToolchainRoot + string.Format("{0}mvmsegm.exe", Path.DirectorySeparatorChar), string.Format("\"{0}\" \"{1}\"", source, target));
 			else
-				Tool.Execute(string.Format("{0}mvmsegm.exe", Path.DirectorySeparatorChar), string.Format("\"{0}\" \"{1}\"", source, target));
+				Tool.Execute("mvmsegm.exe", string.Format("\"{0}\" \"{1}\"", source, target));
 		}
 
 		static void Compile(string source, string target, string references)
@@ -768,7 +768,7 @@ namespace Zalnovel.Tools.HCL
 			if (!string.IsNullOrEmpty(FToolchainRoot))
 				Tool.Execute(FToolchainRoot + string.Format("{0}hncl.exe", Path.DirectorySeparatorChar), string.Format("\"{0}\" \"{1}\" \"{2}\"", source, target, references));
 			else
-				Tool.Execute(string.Format("{0}hncl.exe", Path.DirectorySeparatorChar), string.Format("\"{0}\" \"{1}\" \"{2}\"", source, target, references));
+				Tool.Execute("hncl.exe", string.Format("\"{0}\" \"{1}\" \"{2}\"", source, target, references));
 		}
 
 		static void Generate(string source, IEnumerable<string> libraries, string target)
@@ -778,7 +778,7 @@ namespace Zalnovel.Tools.HCL
 			if (!string.IsNullOrEmpty(FToolchainRoot))
 				Tool.Execute(FToolchainRoot + string.Format("{0}mvmgen.exe", Path.DirectorySeparatorChar), string.Format("\"{0}\" \"{1}\" {2}", source, target, arguments));
 			else
-				Tool.Execute(string.Format("{0}mvmgen.exe", Path.DirectorySeparatorChar), string.Format("\"{0}\" \"{1}\" {2}", source, target, arguments));
+				Tool.Execute("mvmgen.exe", string.Format("\"{0}\" \"{1}\" {2}", source, target, arguments));
 		}
 	}
 }

@@ -65,7 +65,7 @@ namespace Zalnovel.Tools.HCL
         private static string MakeLocalVariableName(string varname)
         {
             var aData = Encoding.ASCII.GetBytes(varname);
-            MD5 md5 = new MD5CryptoServiceProvider();
+            using MD5 md5 = new MD5CryptoServiceProvider();
             var endData = md5.ComputeHash(aData);
             string r = "";
             foreach (var b in endData)

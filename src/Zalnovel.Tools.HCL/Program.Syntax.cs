@@ -42,7 +42,7 @@ namespace Zalnovel.Tools.HCL
             for (int i = 1; i < verify.Nodes.Count; i++)
             {
                 if (parts[i].Activator.Key != parts[0].Activator.Key) return false;
-                if (!CompareTrees(parts[0].Reaction, parts[1].Reaction)) return false;
+                if (!CompareTrees(parts[0].Reaction, parts[i].Reaction)) return false;
             }
 
 
@@ -199,7 +199,7 @@ namespace Zalnovel.Tools.HCL
                 }
 
 
-                if (!CompareTrees(sections[0].Reaction, sections[1].Reaction)) return false;
+                if (!CompareTrees(sections[0].Reaction, sections[i].Reaction)) return false;
             }
 
 

@@ -79,7 +79,7 @@ namespace Zalnovel.Tools.HCL
 
                 if (verifyH.Nodes.Count == 0)
                 {
-                    verifyH.AddChildren(verify.QueryNode("Default"));
+                    verifyH.AddChildren(verify.QueryNode("Default").Clone());
                 }
             }
 
@@ -1160,7 +1160,7 @@ namespace Zalnovel.Tools.HCL
                         line.RemoveNode(single);
                         foreach (var l2 in single.Nodes)
                         {
-                            line.Insert(0, l2);
+                            line.Insert(single.Nodes.IndexOf(l2), l2);
                         }
                     }
                 }

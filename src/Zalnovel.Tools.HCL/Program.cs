@@ -532,6 +532,7 @@ namespace Zalnovel.Tools.HCL
                         string vs = p.StandardOutput.ReadToEnd();
                         Console.Write(vs);
                     }
+                    if (p.ExitCode != 0) RegisterError("Упаковщик завершился с кодом " + p.ExitCode);
                 }
 
                 return FCode;
@@ -660,8 +661,8 @@ namespace Zalnovel.Tools.HCL
                     doc = doc.QueryNode("Template");
                     if (doc == null)
                     {
-                        Console.WriteLine("[ERROR] Template file {0} is malformed!", node.KeyValue + ".utx");
-                        return;
+                        RegisterError(string.Format("Template file {0} is malformed!", node.KeyValue + ".utx"));
+                        continue;
                     }
                     // сначала займёмся передачей переменных
                     Dictionary<string, string> args = new Dictionary<string, string>();
@@ -682,16 +683,16 @@ namespace Zalnovel.Tools.HCL
                     MetaTextLine tplInstances = doc.QueryNode("Instances");
                     if (tplInstances == null)
                     {
-                        Console.WriteLine("[ERROR] Could not find Instances section in scheme template {0}!", node.KeyValue + ".utx");
-                        return;
+                        RegisterError(string.Format("Could not find Instances section in scheme template {0}!", node.KeyValue + ".utx"));
+                        continue;
                     }
                     Refactor.UpdateProcedureBody(tplInstances, args);
 
                     MetaTextLine tplLinks = doc.QueryNode("Links");
                     if (tplLinks == null)
                     {
-                        Console.WriteLine("[ERROR] Could not find Links section in scheme template {0}!", node.KeyValue + ".utx");
-                        return;
+                        RegisterError(string.Format("Could not find Links section in scheme template {0}!", node.KeyValue + ".utx"));
+                        continue;
                     }
                     Refactor.UpdateProcedureBody(tplLinks, args);
 

@@ -30,6 +30,10 @@ namespace Zalnovel.Tests
             Assert.Equal(new[] { "Code", "Data", "Messages" }, segments.GetChildKeyNames());
             Assert.Equal("#" + System.Convert.ToHexString(File.ReadAllBytes(Path.Combine(obj, "code.segment"))), segments.QueryNode("Code").KeyValue);
             Assert.Null(MetaTextParser.ParseFile(Path.Combine(obj, "module.utx")).Select("Gate\\CodeBase"));
+
+            // a core named without its folder: the toolchain's programs are taken from the working folder
+            Assert.Equal(0, Programs.Run("hcl", $"-mode m -inputdir \"{module}\" -output \"{module}/bare.pack\" core -hnext", out _, Programs.Bin));
+            Assert.True(File.Exists(Path.Combine(obj, "code.segment")));
         }
 
         static MetaTextLine Handler(string text)
@@ -81,6 +85,11 @@ namespace Zalnovel.Tests
             var code = generator.ConvertHandler(Handler("\tV : 3\n\t\tVerify\n\t\t\t0 : *\n\t\t\t\tResp\n\t\t\t\t\tCode : <L: 1, 2>\n\t\t\t\tRaise\n\t\t\t\t\tOk : 1\n"));
             Assert.Contains("  local\t3\n", code);
             Assert.Contains("  pop\t$02\n", code);
+
+            // the register of an index expression is counted in the locals too
+            code = generator.ConvertHandler(Handler("\tS : 69\n\t\tSend : <Host>\n\t\t\tReq : 1\n\t\t\t\tLast : $A[Length-1]\n"));
+            Assert.Contains("  local\t2\n", code);
+            Assert.Contains("  peek\t$01\n", code);
         }
 
         [Fact]

@@ -84,6 +84,7 @@ namespace Zalnovel.Tests
             var module = CopyModule();
             Programs.Write(Path.Combine(module, "handlers.utx"), "Gate\n" +
                 "\tOnStart\n\t\tCall Audit\n\t\t\tLevel : 2\n\t\tCall Audit\n\t\t\tLevel : 3\n\t\tCall Audit\n\t\t\tLevel : 4\n\t\tTrace warn\n" +
+                "\t\tSend\n\t\t\t0 : <Host>\n\t\t\t\tPay.Request : 1\n\t\t\t\tPay.Notice : 2\n" +
                 "\tOnReply\n\t\tVerify\n" +
                 "\t\t\t0 : *\n\t\t\t\tPay.Response\n\t\t\t\t\tCode : 1\n\t\t\t\tRaise\n\t\t\t\t\tPay.Seen : 1\n" +
                 "\t\t\t1 : <Host>\n\t\t\t\tPay.Response\n\t\t\t\t\tCode : 0\n\t\t\t\tRaise\n\t\t\t\t\tPay.Done : 1\n" +
@@ -106,6 +107,7 @@ namespace Zalnovel.Tests
             Assert.DoesNotContain("Call", handlers);                            // every Call expanded, in order
             Assert.Contains("\t\tSet\n\t\t\t$C : 4\n", handlers);
             Assert.Contains("\t\tRaise\n\t\t\tPay.Log : 1\n\t\t\t\tLevel : warn\n", handlers); // the closure's argument
+            Assert.Contains("\t\tSend : $B\n\t\t\tPay.Request : 1\n\t\t\tPay.Notice : 2\n", handlers); // a one-step Send keeps its order
             Assert.Contains("\t\t\t\t\tPay.Other : 1\n", handlers);              // a section of another source stays
             Assert.Contains("\tOnPing : 13\n\t\tSend : $B\n\t\t\tPay.Pong : 1\n\t\tRaise\n\t\t\tPay.Seen : 2\n", handlers);
             Assert.Contains("\t\t\t\t\tPay.Checked : 2", handlers);              // a section without a condition

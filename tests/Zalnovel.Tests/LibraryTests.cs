@@ -32,7 +32,7 @@ namespace Zalnovel.Tests
             Assert.True(new PatternValidator().Check(pattern, document, log));
             Assert.Equal(new[]
             {
-                "Warning 0 [W0101]",   // Value mismatch, reported on the checked node
+                "Warning 1 [W0101]",   // Value mismatch, reported on the mismatching node
                 "Marker 1 title",
                 "Error 0 [E0102]",     // a Mandatory node missing
                 "Region 2 items",

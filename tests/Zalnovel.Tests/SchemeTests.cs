@@ -33,9 +33,13 @@ namespace Zalnovel.Tests
         public void ATemplateWithoutInstancesIsReported()
         {
             var module = Copy("Scheme");
-            File.WriteAllText(Path.Combine(module, "Templates", "Gateway.utx"), "Template\n\tProperties\n\t\tTimeout : 30\n");
-            HclTests.Hcl(module, "", out var output);
-            Assert.Contains("[ERROR] Could not find Instances section in scheme template Gateway.utx!", output);
+            File.WriteAllText(Path.Combine(module, "Templates", "Broken.utx"), "Template\n\tProperties\n\t\tTimeout : 30\n");
+            var scheme = Path.Combine(module, "scheme.utx");
+            File.WriteAllText(scheme, File.ReadAllText(scheme).Replace("\t\tInstances\n", "\t\tInstances\n\t\t\tbad : Broken\n"));
+            Assert.Equal(1, HclTests.Hcl(module, "", out var output));
+            Assert.Contains("[ERROR] Could not find Instances section in scheme template Broken.utx!", output);
+            // the hive's other templates are still expanded
+            Assert.Contains("\t\t\tgate.in : Listener\n", Programs.Read(Path.Combine(Obj(module), "scheme.utx")).Replace("\r", ""));
         }
 
         [Fact]
@@ -45,6 +49,10 @@ namespace Zalnovel.Tests
             Assert.Equal(0, HclTests.Hcl(module, "", out _));
             Assert.Equal("Proto\n\tDescription : Протокол обмена\n\tGoal : g-12", Programs.Read(Path.Combine(Obj(module), "module.utx")).Replace("\r", ""));
             Assert.Equal(File.ReadAllText(Path.Combine(module, "proto.utx")), File.ReadAllText(Path.Combine(Obj(module), "proto.utx")));
+
+            // a pack that the packer can't write fails the run
+            Assert.NotEqual(0, Programs.Run("hcl", $"-mode m -inputdir \"{module}\" -output \"{module}/none/proto.pack\" \"{Programs.Bin}/core\"", out var output));
+            Assert.Contains("[ERROR] Упаковщик завершился с кодом", output);
         }
     }
 }
