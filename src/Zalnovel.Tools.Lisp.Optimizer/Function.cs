@@ -192,7 +192,7 @@ namespace Zalnovel.Tools.Lisp.Optimizer
                 {
                     int jumpP = int.Parse(this.CodeSegment[index].Argument);
                     int tPoint = index + jumpP;
-                    if (IsJump(this.CodeSegment[tPoint]))
+                    if (this.CodeSegment[tPoint].Name == "jump")
                     {
                         this.CodeSegment[index].Name = this.CodeSegment[tPoint].Name;
                         this.CodeSegment[index].Argument = (jumpP + int.Parse(this.CodeSegment[tPoint].Argument)).ToString();

@@ -57,6 +57,7 @@ namespace Zalnovel.Tests
         [InlineData("  message\t3\n  send\n  end", "0000:\ttransmit\t3\n0001:\tend\n")]
         [InlineData("  lds\t\"A\"\n  get\n  lds\t\"A\"\n  set\n  end", "0000:\targcopy\t\"A\"\n0001:\tend\n")]
         [InlineData("  lds\tTrue\n  njump\tl01\n  lds\t1\nl01:\n  end", "0000:\tlds\t1\n0001:\tend\n")] // never-fired jump
+        [InlineData("  push\t$01\n  jump\tl01\n  lds\t1\n  end\nl01:\n  cjump\tl02\n  lds\t2\nl02:\n  end", "0000:\tpush\t$01\n0001:\tjump\t3\n0002:\tlds\t1\n0003:\tend\n0004:\tcjump\t2\n0005:\tlds\t2\n0006:\tend\n")] // a jump to a conditional jump stays unconditional
         [InlineData("  push\t$01\nl01:\n  jump\tl02\nl02:\n  push\t$02\n  njump\tl01\n  end", "0000:\tpush\t$01\n0001:\tpush\t$02\n0002:\tnjump\t-1\n0003:\tend\n")] // a removed backward jump target
         public void OptimizerPasses(string body, string listing)
         {
